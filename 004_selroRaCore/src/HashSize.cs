@@ -1,0 +1,12 @@
+namespace selroRa.Core
+{
+    /// <summary>
+    /// Digest lengths in bytes; they are typed as byte, so callers cast them for Take or array
+    /// sizes.
+    /// </summary>
+    public static class HashSize
+    {
+        public static byte Sha1 => 20;
+        public static byte Sha256 => 32;
+    }
+}
