@@ -93,8 +93,8 @@ namespace selroRa.Core
             var bundleDir = FindBundleDirectory();
 
             // The matched entry name is relative to the archive root, so it is joined to the temp
-            // directory.
-            return new ApplicationBundle(Path.Combine(tmpDirPath, bundleDir));
+            // directory, without its trailing slash.
+            return new ApplicationBundle(Path.Combine(tmpDirPath, bundleDir.TrimEnd('/')));
         }
 
     }

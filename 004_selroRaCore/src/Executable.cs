@@ -123,7 +123,7 @@ namespace selroRa.Core
             var entitlementData = GetEntitlementData(codeSignature, resignData, CodeSignatureMagic.CSMAGIC_ENTITLEMENT);
             resignData.SpecialSlotsData.Entitlements = resignData.SpecialSlotsData.GetHashCodes(entitlementData);
             var derEntitlementData = GetEntitlementData(codeSignature, resignData, CodeSignatureMagic.CSMAGIC_ENTITLEMENTDER, false);
-            if (entitlementData == null) return;
+            if (derEntitlementData == null) return;
             resignData.SpecialSlotsData.DerEntitlements = resignData.SpecialSlotsData.GetHashCodes(derEntitlementData);
         }
 

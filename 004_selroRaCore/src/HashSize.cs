@@ -6,7 +6,7 @@ namespace selroRa.Core
     /// </summary>
     public static class HashSize
     {
-        public static byte Sha1 => 20;
-        public static byte Sha256 => 32;
+        public const byte Sha1 = 20;
+        public const byte Sha256 = 32;
     }
 }

@@ -25,7 +25,7 @@ namespace selroRa.Core
         public byte[] GetData()
         {
             var bytes = new byte[Size];
-            Array.Copy(segment.GetData(), 0, bytes, 0, Size);
+            Array.Copy(segment.GetData(), OffsetInSegment, bytes, 0, Size);
             return bytes;
         }
     }
