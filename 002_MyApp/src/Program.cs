@@ -182,6 +182,7 @@ namespace MyApp
                 //如果当前版本高于独立包版本，则将独立包改为TempBiggestVersion版本
                 if (NeedUpdatePatch == true)
                 {
+                    HandleDeltaPackages(UpdatePatchPath);
                     CheckPCPatchVersionAndModifyIfNeed(UpdatePatchPath, exeDirectory);
                 }
 
