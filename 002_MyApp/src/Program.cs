@@ -202,6 +202,7 @@ namespace MyApp
                                 // 添加桌面快捷方式到Last War Last War Dev
                                 RunAfterInstalled(mgr);
                                 UpdateInstallAppVersion();
+                                CreateUninstallBat(targetDirectory);
                             },
                             onAppUpdate: v =>
                             {

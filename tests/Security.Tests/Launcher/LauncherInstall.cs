@@ -23,7 +23,7 @@ namespace Security.Tests.Launcher
     /// </summary>
     public sealed class LauncherInstall : IDisposable
     {
-        private static readonly string[] LauncherFiles = { "MyApp", "MyApp.dll", "MyApp.runtimeconfig.json", "MyApp.deps.json", "Squirrel.dll" };
+        private static readonly string[] LauncherFiles = { "MyApp", "MyApp.dll", "MyApp.runtimeconfig.json", "MyApp.deps.json", "Squirrel.dll", "libuser32.dll.so", "libShell32.dll.so" };
 
         private readonly string folder;
 
