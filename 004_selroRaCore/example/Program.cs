@@ -11,7 +11,7 @@ namespace selroRa.Core.Example
     /// </summary>
     static class Program
     {
-        static int Main(string[] args)
+        internal static int Main(string[] args)
         {
             if (args.Length != 5)
             {

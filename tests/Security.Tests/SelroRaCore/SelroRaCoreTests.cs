@@ -21,27 +21,12 @@ namespace Security.Tests.SelroRaCore
         }
 
         /// <summary>
-        /// The example's steps: frameworks first, then the app, then the output .app.
+        /// Re-signs through the example, frameworks first, then the app; returns the output .app.
         /// </summary>
         private string Resign(string archivePath)
         {
-            var app = new ArchiveFactory().GetArchiveFromPath(archivePath).UnarchiveToTemporaryDirectory();
             var output = Path.Combine(fixtures.NewFolder(), "Signed.app");
-            using (var profile = MobileProvision.LoadFromFile(fixtures.ProfilePath))
-            using (var signer = fixtures.CreateSigner())
-            {
-                foreach (var frameworkPath in Directory.GetDirectories(Path.Combine(app.Path, "Frameworks"), "*.framework"))
-                {
-                    var framework = new Framework(frameworkPath);
-                    framework.UpdateCodeResources();
-                    framework.Executable.Resign(signer, new FrameworkBundleResignData(new SpecialSlotsData(framework), profile, framework.BundleIdentifier));
-                }
-                app.SetProvisioningProfile(profile);
-                var entitlements = app.UpdateEntitlements();
-                app.UpdateCodeResources();
-                app.Executable.Resign(signer, new AppBundleResignData(new SpecialSlotsData(app), profile, app.BundleIdentifier, entitlements));
-                app.Archive(AppArchiveType.App, output);
-            }
+            Assert.Equal(0, selroRa.Core.Example.Program.Main(new[] { archivePath, fixtures.ProfilePath, fixtures.CertificatePath, Fixtures.Password, output }));
             return output;
         }
 
