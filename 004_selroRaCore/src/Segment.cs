@@ -13,7 +13,6 @@ namespace selroRa.Core
         private readonly Func<FileStream> streamProvider;
 
         public string Name { get; private set; }
-        public long Address { get; private set; }
         public long Size { get; private set; }
         public long FileOffset { get; private set; }
         public long FileSize { get; private set; }
@@ -25,7 +24,7 @@ namespace selroRa.Core
             this.streamProvider = streamProvider;
 
             Name = ReadName(reader);
-            Address = ReadWord(reader, is64);
+            ReadWord(reader, is64); // vmaddr
             Size = ReadWord(reader, is64);
             FileOffset = ReadWord(reader, is64);
             FileSize = ReadWord(reader, is64);

@@ -43,9 +43,9 @@ namespace Squirrel
         /// <summary>
         /// The percentage of users a staged release goes to; null for a release to everybody.
         /// </summary>
-        public float? StagingPercentage { get; }
+        private float? StagingPercentage { get; }
 
-        public string EntryAsString
+        private string EntryAsString
         {
             get
             {
