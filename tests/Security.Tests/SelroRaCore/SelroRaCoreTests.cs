@@ -102,7 +102,7 @@ namespace Security.Tests.SelroRaCore
                 Assert.Equal(Fixtures.TeamId, cd.TeamID);
             });
 
-            var withoutDer = Path.Combine(fixtures.CreateSignedApp(fixtures.NewFolder(), withDerEntitlements: false));
+            var withoutDer = fixtures.CreateSignedApp(fixtures.NewFolder(), withDerEntitlements: false);
             var resigned = ReadSignature(Path.Combine(Resign(withoutDer), "Test"));
             Assert.Empty(resigned.SubBlobs.OfType<EntitlementDERBlob>());
             Assert.All(resigned.SubBlobs.OfType<CodeDirectory>(), cd => Assert.Equal(Fixtures.TeamId, cd.TeamID));
