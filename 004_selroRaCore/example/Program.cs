@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.Linq;
 using System.Security;
+using System.Security.Cryptography;
 using selroRa.Core;
 
 namespace selroRa.Core.Example
@@ -52,7 +53,7 @@ namespace selroRa.Core.Example
                 }
                 return 0;
             }
-            catch (Exception e) when (e is AppleSigningException || e is FileNotFoundException || e is DirectoryNotFoundException)
+            catch (Exception e) when (e is AppleSigningException || e is FileNotFoundException || e is DirectoryNotFoundException || e is CryptographicException)
             {
                 Console.Error.WriteLine(e.Message);
                 return 1;

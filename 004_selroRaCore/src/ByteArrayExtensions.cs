@@ -52,12 +52,9 @@ namespace selroRa.Core
                     }
                     matchIndex++;
                 }
-                else if (src[i] == find[0])
-                {
-                    matchIndex = 1;
-                }
                 else
                 {
+                    i -= matchIndex;
                     matchIndex = 0;
                 }
             }

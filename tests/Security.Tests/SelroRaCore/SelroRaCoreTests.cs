@@ -294,6 +294,7 @@ namespace Security.Tests.SelroRaCore
             var source = new byte[] { 0, 1, 2, 3, 4, 5, 6, 7, 8, 9 };
             Assert.Equal(new byte[] { 0, 1, 2, 3, 9, 9, 9, 9, 9, 7, 8, 9 }, source.ReplaceBytes(new byte[] { 4, 5, 6 }, new byte[] { 9, 9, 9, 9, 9 }));
             Assert.Equal(new byte[] { 1, 7, 3 }, new byte[] { 1, 1, 2, 3 }.ReplaceBytes(new byte[] { 1, 2 }, new byte[] { 7 }));
+            Assert.Equal(new byte[] { 1, 9 }, new byte[] { 1, 1, 1, 2 }.ReplaceBytes(new byte[] { 1, 1, 2 }, new byte[] { 9 }));
             Assert.Same(source, source.ReplaceBytes(new byte[] { 5, 4 }, new byte[] { 1 }));
         }
     }
