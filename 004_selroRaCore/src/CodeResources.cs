@@ -31,14 +31,14 @@ namespace selroRa.Core
             }
 
             PDictionary rootTemplate = GetTemplate();
-            // Both file lists are classified by the template's "rules2" section.
+            // The legacy "files" list is classified by the template's "rules" section, "files2" by "rules2".
             PDictionary rulesTemplate = rootTemplate["rules2"] as PDictionary;
 
             // The template's own keys are kept, and "files" and "files2" are replaced with fresh
             // scans.
             var plistResult = rootTemplate.Clone() as PDictionary;
 
-            var filesBuilder = new ResourceBuilder(sourceAppPath, rulesTemplate);
+            var filesBuilder = new ResourceBuilder(sourceAppPath, rootTemplate["rules"] as PDictionary);
             plistResult["files"] = filesBuilder.Scan(ignoreList);
 
             // The second scan honours omit rules and also records SHA-256 hashes.
@@ -51,9 +51,10 @@ namespace selroRa.Core
         private PDictionary GetTemplate()
         {
             var assembly = Assembly.GetExecutingAssembly();
-            var stream = assembly.GetManifestResourceStream(TemplateFilename);
-
-            return PObject.FromStream(stream) as PDictionary;
+            using (var stream = assembly.GetManifestResourceStream(TemplateFilename))
+            {
+                return PObject.FromStream(stream) as PDictionary;
+            }
         }
 
         private string WritePlist(string targetDir, PDictionary plist)

@@ -11,6 +11,7 @@ namespace selroRa.Core
         public static void CopyToRecursively(this DirectoryInfo sourceDirectoryInfo, string destinationDirectory)
         {
             string sourcePath = sourceDirectoryInfo.FullName;
+            Directory.CreateDirectory(destinationDirectory);
             foreach (string newPath in Directory.GetDirectories(sourcePath, "*", SearchOption.AllDirectories))
             {
                 Directory.CreateDirectory(newPath.Replace(sourcePath, destinationDirectory));

@@ -1,5 +1,6 @@
 using selroRa.Core.Properties;
 using System;
+using System.Buffers.Binary;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
@@ -86,9 +87,12 @@ namespace selroRa.Core
             FatArchHeader newArchHeader;
             using (var fileStream = new FileStream(FileName, FileMode.Open))
             {
-                var sizeOffset = (int)archHeaderOffset + 4;
+                // fat_arch holds cputype, cpusubtype, offset and size, big-endian like the whole fat header
+                var sizeOffset = (int)archHeaderOffset + 12;
                 fileStream.Seek(sizeOffset, SeekOrigin.Begin);
-                fileStream.Write(BitConverter.GetBytes(newSize), 0, 4);
+                var sizeBytes = new byte[4];
+                BinaryPrimitives.WriteInt32BigEndian(sizeBytes, newSize);
+                fileStream.Write(sizeBytes, 0, 4);
                 newArchHeader = new FatArchHeader
                 {
                     Size = (uint)newSize,
@@ -133,7 +137,26 @@ namespace selroRa.Core
             var newSignatureBytes = codeSignatureBlob.EmitBlob();
             var appendedData = beforeDataChanged.Concat(newSignatureBytes).ToArray();
             // arm64 requires the main executable to be padded out to some number of pages. Else the kernel will correct the amount
-            appendedData = appendedData.Concat(new byte[entireRawBinary.Length - appendedData.Length]).ToArray();
+            var growth = appendedData.Length - entireRawBinary.Length;
+            appendedData = appendedData.Concat(new byte[Math.Max(-growth, 0)]).ToArray();
+            if (growth > 0)
+            {
+                // A larger signature overruns the old space, so its load command and __LINKEDIT grow with it
+                using (var writer = new BinaryWriter(new MemoryStream(appendedData)))
+                {
+                    var codeSignatureSegment = GetCommandsOfType<CodeSignatureSegment>().First(c => c.DataOff == oldCodeSignatureOffset);
+                    writer.BaseStream.Seek(codeSignatureSegment.CommandOffset + 12, SeekOrigin.Begin);
+                    writer.Write((uint)newSignatureBytes.Length);
+
+                    var linkEditSegment = GetCommandsOfType<Segment>().FirstOrDefault(c => c.Name == "__LINKEDIT");
+                    writer.BaseStream.Seek(linkEditSegment.CommandOffset + 16 + 32, SeekOrigin.Begin);
+                    writer.Write((uint)(linkEditSegment.FileSize + growth));
+
+                    var seqLength = (uint)(Math.Ceiling((linkEditSegment.FileSize + growth) / 4096d) + 1) * 4096u;
+                    writer.BaseStream.Seek(linkEditSegment.CommandOffset + 16 + 16, SeekOrigin.Begin);
+                    writer.Write(seqLength);
+                }
+            }
             InsertMachoToFatBinary(appendedData);
         }
 
@@ -176,7 +199,7 @@ namespace selroRa.Core
 
                 var newData = (writer.BaseStream as MemoryStream).ToArray();
                 InsertMachoToFatBinary(newData);
-                UpdateFatArchHeader((int)(FatArchHeader.Size + newData.Length));
+                UpdateFatArchHeader(newData.Length);
             }
         }
 
@@ -218,7 +241,7 @@ namespace selroRa.Core
 
                 var newData = (writer.BaseStream as MemoryStream).ToArray();
                 InsertMachoToFatBinary(newData);
-                UpdateFatArchHeader((int)(FatArchHeader.Size + newData.Length));
+                UpdateFatArchHeader(newData.Length);
             }
         }
 

@@ -80,9 +80,8 @@ namespace selroRa.Core
                     continue;
                 }
 
-                // Only exact names are skipped here; files inside _CodeSignature have longer
-                // relative paths.
-                if (executableName == itemTuple.relativePath || itemTuple.relativePath == CodeSignatureDir)
+                // The main executable and every file inside _CodeSignature are skipped.
+                if (executableName == itemTuple.relativePath || itemTuple.relativePath.StartsWith(CodeSignatureDir + "/"))
                 {
                     continue;
                 }
@@ -185,7 +184,10 @@ namespace selroRa.Core
             }
 
             // The hex digest is turned back into raw bytes through CryptoUtils.
-            return CryptoUtils.HexToBase64(GetHashHex(path, hasher));
+            using (hasher)
+            {
+                return CryptoUtils.HexToBase64(GetHashHex(path, hasher));
+            }
         }
     }
 }

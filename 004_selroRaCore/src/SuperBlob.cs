@@ -131,7 +131,7 @@ namespace selroRa.Core
                             requirementsBlob.ParseSubBlobs();
                             break;
                         case CodeSignatureMagic.CSMAGIC_CODEDIRECTORY:
-                            byte[] codeDirectorData = blobReader.ReadBytes(size);
+                            byte[] codeDirectorData = blobReader.ReadBytes(size - 8);
                             currentBlob = new CodeDirectory(blobIndexEntry.Offset, size, codeDirectorData);
                             break;
                     } //switch(magic)

@@ -22,9 +22,9 @@ namespace selroRa.Core
         public X509Issuer(X500DistinguishedName issuerName)
         {
             this.issuerName = issuerName;
-            // Parts after a comma keep their leading space, so ParseIssuerPart trims before
-            // matching.
-            this.issuerParts = issuerName.Name.Split(new[] { "," }, StringSplitOptions.RemoveEmptyEntries);
+            // One "key=value" part per relative name, values unquoted, so a comma inside a value
+            // stays in it.
+            this.issuerParts = issuerName.EnumerateRelativeDistinguishedNames().Select(name => name.GetSingleElementType().FriendlyName + "=" + name.GetSingleElementValue());
             this.ParseIssuer();
         }
 

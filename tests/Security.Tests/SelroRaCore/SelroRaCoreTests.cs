@@ -1,4 +1,5 @@
 using System;
+using System.Buffers.Binary;
 using System.Formats.Asn1;
 using System.IO;
 using System.Linq;
@@ -106,6 +107,12 @@ namespace Security.Tests.SelroRaCore
             var resigned = ReadSignature(Path.Combine(Resign(withoutDer), "Test"));
             Assert.Empty(resigned.SubBlobs.OfType<EntitlementDERBlob>());
             Assert.All(resigned.SubBlobs.OfType<CodeDirectory>(), cd => Assert.Equal(Fixtures.TeamId, cd.TeamID));
+
+            var larger = fixtures.CreateSignedApp(fixtures.NewFolder());
+            var group = new string('g', 200);
+            Fixtures.WritePlist(Path.Combine(larger, "Entitlements.plist"), ("keychain-access-groups", new PArray { new PString("$(TeamIdentifierPrefix)" + group) }));
+            var grown = ReadSignature(Path.Combine(Resign(larger), "Test")).SubBlobs.OfType<EntitlementBlob>().Single().Plist;
+            Assert.Equal(Fixtures.TeamId + "." + group, ((PString)grown.GetArray("keychain-access-groups").Single()).Value);
         }
 
         [Fact]
@@ -156,6 +163,7 @@ namespace Security.Tests.SelroRaCore
             var app = new ApplicationBundle(fixtures.CreateUnsignedApp(fixtures.NewFolder()));
             app.UpdateCodeResources();
             app.UpdateCodeResources();
+            new CodeResources().MakeSeal(app.Path, app.Path);
 
             var seal = PDictionary.FromFile(app.CodeResourcesPath);
             var files = (PDictionary)seal["files"];
@@ -238,10 +246,18 @@ namespace Security.Tests.SelroRaCore
             var signed = new Executable(Path.Combine(appPath, "Test"));
             Assert.True(signed.Signed);
             var commands = signed.Arm64MachO.GetCommandsOfType<Command>().Count();
+            var signature = CodeSignatureBlob.Decode(signed.Arm64MachO.GetCommandsOfType<CodeSignatureSegment>().Single());
             signed.RemoveSignature();
             var unsigned = new Executable(Path.Combine(appPath, "Test"));
             Assert.False(unsigned.Signed);
             Assert.Equal(commands - 1, unsigned.Arm64MachO.GetCommandsOfType<Command>().Count());
+
+            File.WriteAllBytes(fat, Fixtures.FatMachO(thin));
+            var slice = new MachO(fat, new FatArchHeader { CpuType = CPUType.CPU_TYPE_ARM64, Offset = 0x2000, Size = (uint)thin.Length, Align = 12 }, 28);
+            slice.AddCodeSignature(signature);
+            var fatBytes = File.ReadAllBytes(fat);
+            Assert.Equal(0, BinaryPrimitives.ReadInt32BigEndian(fatBytes.AsSpan(32)));
+            Assert.Equal(fatBytes.Length - 0x2000, BinaryPrimitives.ReadInt32BigEndian(fatBytes.AsSpan(40)));
         }
 
         [Fact]
@@ -284,8 +300,8 @@ namespace Security.Tests.SelroRaCore
                 }
             }
 
-            var issuer = new X509Issuer(new X500DistinguishedName("CN=Some Name, OU=G3, O=Some Org, C=US"));
-            Assert.Equal(("US", "Some Org", "G3", "Some Name"), (issuer.C, issuer.O, issuer.OU, issuer.CN));
+            var issuer = new X509Issuer(new X500DistinguishedName("CN=Some Name, OU=G3, O=\"Some, Org\", C=US"));
+            Assert.Equal(("US", "Some, Org", "G3", "Some Name"), (issuer.C, issuer.O, issuer.OU, issuer.CN));
         }
 
         [Fact]
