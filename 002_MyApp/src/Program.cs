@@ -101,11 +101,13 @@ namespace MyApp
 
         static void ReleaseMutex()
         {
-            if (_mutex != null)
+            // Taken once, so a second posted release finds nothing to release.
+            var mutex = Interlocked.Exchange(ref _mutex, null);
+            if (mutex != null)
             {
                 try
                 {
-                    _mutex.ReleaseMutex();
+                    mutex.ReleaseMutex();
                     Logger.LogInfo("Released process lock");
                 }
                 catch (Exception ex)
@@ -114,8 +116,7 @@ namespace MyApp
                 }
                 finally
                 {
-                    _mutex.Close();
-                    _mutex = null;
+                    mutex.Close();
                 }
             }
         }
@@ -294,10 +295,9 @@ namespace MyApp
         static void WaitLastWarProcessExit(string exePath, bool isDev)
         {
             string exeName = Path.GetFileNameWithoutExtension(exePath);
-            // Only the first process with this name is checked. A second running copy is not
-            // waited for.
-            Process first = Process.GetProcessesByName(exeName).FirstOrDefault();
-            if (first != null)
+            // Every process with this name is checked, so a game of the other variant does not
+            // hide this launcher's own game.
+            foreach (Process first in Process.GetProcessesByName(exeName))
             {
                 try
                 {
@@ -741,9 +741,12 @@ namespace MyApp
             // 还原桌面快捷方式
             string originLink = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory), (IsDevVersion ? LastWarAppNameDev : LastWarAppName) + ".lnk");
             // Only a shortcut renamed to the game name by RunAfterInstalled is renamed back to the
-            // exe name. The Squirrel removal call below is skipped when that shortcut is missing.
+            // exe name. The Squirrel removal call below is skipped when that shortcut is missing;
+            // the registry and anti-cheat cleanup still run.
             if (!File.Exists(originLink))
             {
+                ClearRegister();
+                ClearACE();
                 return;
             }
             string appName = Path.GetFileNameWithoutExtension(Assembly.GetExecutingAssembly().Location);
@@ -1248,7 +1251,7 @@ namespace MyApp
                             var outputPackage = builder.ApplyDeltaPackage(baseFullPackageInfo, deltaPackageInfo, fullPackFile);
                             var tmpInfo = new FileInfo(outputPackage.InputPackageFile);
 
-                            var newVersion = ReleaseEntry.GenerateFromFile(tmpInfo.OpenRead(), tmpInfo.Name);
+                            var newVersion = ReleaseEntry.GenerateFromFile(tmpInfo.FullName);
                             if (newVersion == null)
                             {
                                 return false;

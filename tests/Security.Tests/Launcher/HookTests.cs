@@ -75,8 +75,8 @@ namespace Security.Tests.Launcher
                     Assert.Empty(Directory.GetFiles(install.Desktop));
                     Assert.False(Directory.Exists(patch));
                     Assert.False(File.Exists(Path.Combine(game, "CheckVersion.txt")));
-                    Assert.Equal(withShortcut, install.Log.Contains("[ERROR] ClearRegister error: "));
-                    Assert.Equal(withShortcut, install.Log.Contains("[ERROR] ClearACE error: "));
+                    Assert.Contains("[ERROR] ClearRegister error: ", install.Log);
+                    Assert.Contains("[ERROR] ClearACE error: ", install.Log);
                     AssertNothingStarted(install);
                 }
             }
