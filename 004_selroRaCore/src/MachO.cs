@@ -256,7 +256,7 @@ namespace selroRa.Core
                 {
                     case CommandType.LC_SEGMENT:
                     case CommandType.LC_SEGMENT_64:
-                        loadCommands[i] = new Segment(loadCommandType, commandSize, loadCommandOffset, reader, OpenStream, loadCommandType != CommandType.LC_SEGMENT);
+                        loadCommands[i] = new Segment(loadCommandType, commandSize, loadCommandOffset, reader, OpenStream, loadCommandType != CommandType.LC_SEGMENT, FatArchHeader.Offset);
                         break;
                     case CommandType.LC_CODE_SIGNATURE:
                     case CommandType.LC_DYLIB_CODE_SIGN_DRS:

@@ -11,6 +11,7 @@ namespace selroRa.Core
     public class Segment : Command
     {
         private readonly Func<FileStream> streamProvider;
+        private readonly long sliceOffset;
 
         public string Name { get; private set; }
         public long Size { get; private set; }
@@ -18,10 +19,11 @@ namespace selroRa.Core
         public long FileSize { get; private set; }
         public IList<Section> Sections { get; private set; }
 
-        public Segment(CommandType commandType, uint commandSize, long commandOffset, BinaryReader reader, Func<FileStream> streamProvider, bool is64)
+        public Segment(CommandType commandType, uint commandSize, long commandOffset, BinaryReader reader, Func<FileStream> streamProvider, bool is64, long sliceOffset)
             : base(commandType, commandSize, commandOffset, reader)
         {
             this.streamProvider = streamProvider;
+            this.sliceOffset = sliceOffset;
 
             Name = ReadName(reader);
             ReadWord(reader, is64); // vmaddr
@@ -57,7 +59,7 @@ namespace selroRa.Core
         {
             using (var stream = streamProvider())
             {
-                stream.Seek(FileOffset, SeekOrigin.Begin);
+                stream.Seek(sliceOffset + FileOffset, SeekOrigin.Begin);
                 return stream.ReadBytesOrThrow(checked((int)FileSize));
             }
         }

@@ -254,6 +254,7 @@ namespace Security.Tests.SelroRaCore
 
             File.WriteAllBytes(fat, Fixtures.FatMachO(thin));
             var slice = new MachO(fat, new FatArchHeader { CpuType = CPUType.CPU_TYPE_ARM64, Offset = 0x2000, Size = (uint)thin.Length, Align = 12 }, 28);
+            Assert.Equal(thin.Skip(0x400).Take(16), slice.GetCommandsOfType<Segment>().First().Sections.Single().GetData());
             slice.AddCodeSignature(signature);
             var fatBytes = File.ReadAllBytes(fat);
             Assert.Equal(0, BinaryPrimitives.ReadInt32BigEndian(fatBytes.AsSpan(32)));
