@@ -259,10 +259,10 @@ namespace selroRa.Core
                     throw new AppleSigningException(String.Format("Number of code slots {0} does not match code limit {1}.", NumberOfCodeSlots, codeLimitValue));
                 }
 
-                var identBytes = blobData.Skip((Int32)IdentOffset - 8).Take(blobData.Length - ((Int32)IdentOffset - 8)).ToArray();
+                var identBytes = blobData.Skip((Int32)IdentOffset - 8).ToArray();
                 int indexOfIdentZero = Array.IndexOf(identBytes, (Byte)0);
                 Ident = Encoding.ASCII.GetString(identBytes.Take(indexOfIdentZero).ToArray());
-                var teamIdBytes = blobData.Skip((Int32)TeamIDOffset - 8).Take(blobData.Length - ((Int32)TeamIDOffset - 8)).ToArray();
+                var teamIdBytes = blobData.Skip((Int32)TeamIDOffset - 8).ToArray();
                 int teamIdExpectingZero = Array.IndexOf(teamIdBytes, (Byte)0);
                 TeamID = Encoding.ASCII.GetString(teamIdBytes.Take(teamIdExpectingZero).ToArray());
 
