@@ -91,15 +91,9 @@ namespace Squirrel
         {
             using (var file = File.OpenRead(path))
             {
-                return GenerateFromFile(file, Path.GetFileName(path));
+                var hash = Convert.ToHexString(System.Security.Cryptography.SHA1.HashData(file));
+                return new ReleaseEntry(hash, Path.GetFileName(path), file.Length);
             }
-        }
-
-        public static ReleaseEntry GenerateFromFile(Stream file, string filename)
-        {
-            var length = file.Length;
-            var hash = Convert.ToHexString(System.Security.Cryptography.SHA1.HashData(file));
-            return new ReleaseEntry(hash, filename, length);
         }
 
         /// <summary>
