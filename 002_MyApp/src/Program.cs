@@ -46,10 +46,10 @@ namespace MyApp
         //当前线程同步上下文
         private static readonly SynchronizationContext _syncContext = SynchronizationContext.Current ?? new SynchronizationContext();
 
-        private static string ACEUninstallExecueteMarkFile = "no_ace.marker";
+        private static string ACEUninstallExecuteMarkFile = "no_ace.marker";
 
-        public static int EventItemCreated = 0x8000000;
-        public static int FlagRefresh = 0x1000;
+        public static int SHCNE_ASSOCCHANGED = 0x8000000;
+        public static int SHCNF_FLUSH = 0x1000;
 
         public static readonly Guid IsoOidNamespace = new Guid("6ba7b812-9dad-11d1-80b4-00c04fd430c8");
 
@@ -297,13 +297,13 @@ namespace MyApp
             string exeName = Path.GetFileNameWithoutExtension(exePath);
             // Every process with this name is checked, so a game of the other variant does not
             // hide this launcher's own game.
-            foreach (Process first in Process.GetProcessesByName(exeName))
+            foreach (Process process in Process.GetProcessesByName(exeName))
             {
                 try
                 {
                     // MainModule can throw for a process this one cannot inspect, for example when
                     // it runs elevated. The catch then skips waiting.
-                    string processPath = first.MainModule.FileName;
+                    string processPath = process.MainModule.FileName;
                     bool processIsDev = processPath.Contains("TheLastWarDev");
                     Logger.LogInfo($"Process Path : {processPath}, isDev : {processIsDev}");
                     // A Dev launcher waits only for a Dev game, and a release launcher only for a
@@ -311,7 +311,7 @@ namespace MyApp
                     if (isDev == processIsDev)
                     {
                         Logger.LogInfo("Process " + exeName + " is already running. Waiting for it to exit...");
-                        first.WaitForExit();
+                        process.WaitForExit();
                         Logger.LogInfo("Process " + exeName + " has exited.");
                     }
                 }
@@ -466,11 +466,10 @@ namespace MyApp
             try
             {
                 Logger.LogInfo($"CheckPCPatchVersionAndModifyIfNeed start : {patchPath} , {exeDirectory}");
-                string cd = exeDirectory;
                 // The exe folder name is expected to look like "app-1.2.3", and element [1] is
                 // "1.2.3". A folder name with no '-' throws IndexOutOfRange here, which the catch
                 // below logs, and then no package is renamed.
-                string version = Path.GetFileName(cd).Split('-')[1];
+                string version = Path.GetFileName(exeDirectory).Split('-')[1];
                 string releaseFile = Path.Combine(patchPath, "RELEASES");
                 if (File.Exists(releaseFile))
                 {
@@ -484,7 +483,6 @@ namespace MyApp
                     string packageVersion = names[1];
                     Version iVersion = new Version(version);
                     Version packVersion = new Version(packageVersion);
-                    Version tempDefaultVersion = new Version(TempBiggestVersion);
                     //已主动下载诱骗更新包
                     if (iVersion > packVersion)
                     {
@@ -513,7 +511,7 @@ namespace MyApp
                         File.WriteAllText(releaseFile, content);
                         // version.lock goes in the parent of the app folder, next to the app-*
                         // folders. Both later checks look for it there.
-                        File.WriteAllText(Path.Combine(Path.GetDirectoryName(cd), VersionLockFile), packageVersion);
+                        File.WriteAllText(Path.Combine(Path.GetDirectoryName(exeDirectory), VersionLockFile), packageVersion);
                     }
                 }
             }
@@ -528,11 +526,11 @@ namespace MyApp
             try
             {
                 Logger.LogInfo($"CheckPCPatchVersionAndRevertAfterUpdate start : {patchPath} , {exeDirectory}");
-                string cFile = Path.Combine(Path.GetDirectoryName(exeDirectory), VersionLockFile);
+                string lockFile = Path.Combine(Path.GetDirectoryName(exeDirectory), VersionLockFile);
                 string releaseFile = Path.Combine(patchPath, "RELEASES");
                 // Runs only while version.lock exists, meaning the rename step actually ran during
                 // this or an earlier launch.
-                if (File.Exists(releaseFile) && File.Exists(cFile))
+                if (File.Exists(releaseFile) && File.Exists(lockFile))
                 {
                     var firstLine = File.ReadLines(releaseFile).First();
                     string[] sp = firstLine.Split(' ');
@@ -558,17 +556,17 @@ namespace MyApp
         {
             Logger.LogInfo($"CheckPCPatchVersionAfterUpdateFinish start : {exeDirectory}");
             string baseFolder = Path.GetDirectoryName(exeDirectory);
-            string cFile = Path.Combine(baseFolder, VersionLockFile);
+            string lockFile = Path.Combine(baseFolder, VersionLockFile);
             // version.lock is cleared over two launches. First, when RELEASES in packages still
             // says 1.0.999, the installed folder and package are renamed to the locked version.
             // Second, when RELEASES already shows the locked version, other app-* folders and the
             // lock file are removed. Any other state throws and is logged, and the lock file is
             // left in place.
-            if (File.Exists(cFile))
+            if (File.Exists(lockFile))
             {
                 try
                 {
-                    string lockVersion = File.ReadAllText(cFile);
+                    string lockVersion = File.ReadAllText(lockFile);
                     Version realVersion = new Version(lockVersion);
                     // This reads the packages folder next to the app folders, not UpdatePatchPath.
                     string patchPath = Path.Combine(baseFolder, "packages");
@@ -603,22 +601,21 @@ namespace MyApp
                     }
                     else if (fakeVersion == realVersion)
                     {
-                        // This is the raw lock file text, and it is used as a plain substring test
+                        // lockVersion, the raw lock file text, is used as a plain substring test
                         // below. For example, with "1.2.3", a folder named app-1.2.3 is kept and
                         // all other app-* folders under the base folder are deleted.
-                        string lockVersionDir = File.ReadAllText(cFile);
                         string[] dirs = Directory.GetDirectories(baseFolder);
                         foreach (string directory in dirs)
                         {
                             // 不包含版本号
-                            if (!directory.Contains(lockVersionDir) && directory.Contains("app-"))
+                            if (!directory.Contains(lockVersion) && directory.Contains("app-"))
                             {
                                 DeleteDirectory(directory);
                             }
                         }
                         // The lock file is removed only after the cleanup loop, and
                         // DeleteDirectory does not throw. So this branch runs once per lock file.
-                        File.Delete(cFile);
+                        File.Delete(lockFile);
                     }
                     else
                     {
@@ -646,7 +643,7 @@ namespace MyApp
                 {
                     Logger.LogInfo($"Attempt {attempt} of {maxRetries} to move {source} to {target}");
                     // 主动结束所有可能占用目标路径的进程
-                    foreach (var process in System.Diagnostics.Process.GetProcesses())
+                    foreach (var process in Process.GetProcesses())
                     {
                         try
                         {
@@ -776,15 +773,15 @@ namespace MyApp
                     // HKCU\Software\A is deleted, and A itself is left.
                     if (paths.Length == 2)
                     {
-                        string command1 = paths[0];
-                        string command2 = paths[1];
-                        RegistryKey localLowKey = Registry.CurrentUser.OpenSubKey("Software", true);
-                        if (localLowKey != null)
+                        string parentKeyName = paths[0];
+                        string subKeyName = paths[1];
+                        RegistryKey softwareKey = Registry.CurrentUser.OpenSubKey("Software", true);
+                        if (softwareKey != null)
                         {
-                            RegistryKey key = localLowKey.OpenSubKey(command1, true);
+                            RegistryKey key = softwareKey.OpenSubKey(parentKeyName, true);
                             if (key != null)
                             {
-                                key.DeleteSubKeyTree(command2);
+                                key.DeleteSubKeyTree(subKeyName);
                                 key.Flush();
                                 key.Close();
                             }
@@ -809,8 +806,8 @@ namespace MyApp
                 if (thisExe.Contains("app-1."))
                 {
                     string targetDirectory = Path.GetDirectoryName(thisExe);
-                    string aceStatementDirectory = Path.Combine(targetDirectory, "AntiCheatExpert");
-                    string destExePath = Path.Combine(aceStatementDirectory, "ACE-Setup64.exe");
+                    string aceDirectory = Path.Combine(targetDirectory, "AntiCheatExpert");
+                    string destExePath = Path.Combine(aceDirectory, "ACE-Setup64.exe");
                     if (File.Exists(destExePath))
                     {
                         Logger.LogInfo("Start Clear ACE from internal Launch, app path : " + destExePath);
@@ -834,8 +831,8 @@ namespace MyApp
                     {
                         if (directory.Contains("app-1."))
                         {
-                            var srcExePath = Path.Combine(directory, "AntiCheatExpert");
-                            var destExePath = Path.Combine(srcExePath, "ACE-Setup64.exe");
+                            var aceDirectory = Path.Combine(directory, "AntiCheatExpert");
+                            var destExePath = Path.Combine(aceDirectory, "ACE-Setup64.exe");
                             if (File.Exists(destExePath))
                             {
                                 Logger.LogInfo("Start Clear ACE from external Launch, app path : " + destExePath);
@@ -922,7 +919,7 @@ namespace MyApp
             string targetDirectory = Path.GetDirectoryName(exeDirectory);
             // The marker sits in the parent of the app folder, so it survives app-* folder
             // replacement, and the uninstaller runs at most once per install root.
-            string aceExecutedFlagFile = Path.Combine(targetDirectory, ACEUninstallExecueteMarkFile);
+            string aceExecutedFlagFile = Path.Combine(targetDirectory, ACEUninstallExecuteMarkFile);
             if (File.Exists(aceExecutedFlagFile))
             {
                 return true;
@@ -1079,7 +1076,7 @@ namespace MyApp
 
             // Notifies the shell so that the renamed desktop shortcut shows up without a manual
             // refresh.
-            SHChangeNotify(EventItemCreated, FlagRefresh, IntPtr.Zero, IntPtr.Zero);
+            SHChangeNotify(SHCNE_ASSOCCHANGED, SHCNF_FLUSH, IntPtr.Zero, IntPtr.Zero);
         }
 
         /// <summary>
@@ -1128,13 +1125,13 @@ namespace MyApp
         }
 
         // 读取RELEASES文件的逻辑
-        public static System.Collections.Generic.IEnumerable<Squirrel.ReleaseEntry> LoadLocalReleases(string localReleaseFile)
+        public static IEnumerable<ReleaseEntry> LoadLocalReleases(string localReleaseFile)
         {
             // RELEASES is read as UTF-8 and parsed fully before the reader is closed, so the
             // returned entries do not depend on the open stream.
-            using (var of = new StreamReader(File.OpenRead(localReleaseFile), Encoding.UTF8))
+            using (var reader = new StreamReader(File.OpenRead(localReleaseFile), Encoding.UTF8))
             {
-                return Squirrel.ReleaseEntry.ParseReleaseFile(of.ReadToEnd());
+                return ReleaseEntry.ParseReleaseFile(reader.ReadToEnd());
             }
         }
 
