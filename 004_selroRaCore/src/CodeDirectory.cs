@@ -99,14 +99,14 @@ namespace selroRa.Core
                 writer.WriteInt32((Int32)codeDirectoryVersion); // 4 bytes version.
 
                 /// Write Flags (for future options). Not used. Setting to 0.
-                writer.WriteUInt32((UInt32)0); // 4 bytes flags
+                writer.WriteUInt32(0); // 4 bytes flags
 
                 /// Write offset of hash slot element at index zero. Set to 0 for now.
                 var hashOffset = writer.BaseStream.Position;
                 writer.WriteInt32(0);
 
                 /// Write offset of bundle ID (null terminated string). Set to 0 for now.
-                var indentOffset = writer.BaseStream.Position;
+                var identOffset = writer.BaseStream.Position;
                 writer.WriteInt32(0);
 
                 /// Write number of special hash slots.
@@ -114,7 +114,7 @@ namespace selroRa.Core
 
                 /// Write number of ordinary (code hash) slots.
                 uint codeSlots = (UInt32)Math.Ceiling((Double)machO.Size / CodeDirectory.CodePageSize);
-                writer.WriteUInt32((UInt32)codeSlots);
+                writer.WriteUInt32(codeSlots);
 
                 /// Write limit to main image signature range.
                 writer.WriteUInt32((UInt32)machO.Size);
@@ -123,16 +123,16 @@ namespace selroRa.Core
                 writer.WriteByte((Byte)hashSize);
 
                 /// Write type of hash ⁴ (1 for SHA1, 2 for SHA256).
-                writer.WriteByte((Byte)(hashSize == 20 ? 1 : 2));
+                writer.WriteByte((Byte)(hashSize == selroRa.Core.HashSize.Sha1 ? 1 : 2));
 
                 /// Write spare.
-                writer.WriteByte((Byte)0); // 1 byte spare1
+                writer.WriteByte(0); // 1 byte spare1
 
                 /// Write log2 (page size in bytes). 0 for infinite. At 12 (4096)
-                writer.WriteByte((Byte)12); // 1 byte pageSize
+                writer.WriteByte(12); // 1 byte pageSize
 
                 /// Write Spare 
-                writer.WriteUInt32((UInt32)0);
+                writer.WriteUInt32(0);
 
                 /// Write offset of optional scatter vector ¹³ (zero if omitted).
                 if (codeDirectoryVersion >= CodeDirectoryVersion.SupportsSCatteredSignature)
@@ -176,7 +176,7 @@ namespace selroRa.Core
 
                 /// Write identifier.
                 Int32 identOffsetValue = (Int32)(writer.BaseStream.Position + 8);
-                writer.JumpToWriteAndGetBack(indentOffset, () => writer.WriteInt32(identOffsetValue));
+                writer.JumpToWriteAndGetBack(identOffset, () => writer.WriteInt32(identOffsetValue));
                 writer.WriteString(identifier);
 
                 if (codeDirectoryVersion >= CodeDirectoryVersion.SupportsTeamID)
@@ -195,7 +195,6 @@ namespace selroRa.Core
                 /// Write code slot hashes. 
                 Int32 hashesOffsetValue = (Int32)(writer.BaseStream.Position + 8);
                 writer.JumpToWriteAndGetBack(hashOffset, () => writer.WriteInt32(hashesOffsetValue));
-                Byte[] executableBytes = File.ReadAllBytes(machO.FileName);
 
                 var blobData = ((MemoryStream)writer.BaseStream).ToArray();
                 var codeDirectory = new CodeDirectory(0, blobData.Length, blobData);
@@ -263,8 +262,8 @@ namespace selroRa.Core
                 int indexOfIdentZero = Array.IndexOf(identBytes, (Byte)0);
                 Ident = Encoding.ASCII.GetString(identBytes.Take(indexOfIdentZero).ToArray());
                 var teamIdBytes = blobData.Skip((Int32)TeamIDOffset - 8).ToArray();
-                int teamIdExpectingZero = Array.IndexOf(teamIdBytes, (Byte)0);
-                TeamID = Encoding.ASCII.GetString(teamIdBytes.Take(teamIdExpectingZero).ToArray());
+                int indexOfTeamIdZero = Array.IndexOf(teamIdBytes, (Byte)0);
+                TeamID = Encoding.ASCII.GetString(teamIdBytes.Take(indexOfTeamIdZero).ToArray());
 
                 /// Hash slots are off before the +8 correction.
                 var hashBytes = blobData.Skip((Int32)HashOffset - 8).Take(HashSize * (Int32)NumberOfCodeSlots).ToArray();
@@ -407,37 +406,36 @@ namespace selroRa.Core
                 writer.WriteInt32(blobData.Length + 8);
                 writer.WriteBytes(blobData);
 
-                var dataToReturn = ((MemoryStream)writer.BaseStream).ToArray();
-                return dataToReturn;
+                return ((MemoryStream)writer.BaseStream).ToArray();
             }
         }
 
         public void UpdateInfoPlistSlot(byte[] hash)
         {
-            this.SetSepcialSlotAtIndex(-1, hash);
+            this.SetSpecialSlotAtIndex(-1, hash);
         }
 
         public void UpdateInternalRequirementsSlot(byte[] hash)
         {
-            this.SetSepcialSlotAtIndex(-2, hash);
+            this.SetSpecialSlotAtIndex(-2, hash);
         }
 
         public void UpdateResourceDirectoryPlistSlot(byte[] hash)
         {
-            this.SetSepcialSlotAtIndex(-3, hash);
+            this.SetSpecialSlotAtIndex(-3, hash);
         }
 
         public void UpdateEntitlementsPlistSlot(byte[] hash)
         {
-            this.SetSepcialSlotAtIndex(-5, hash);
+            this.SetSpecialSlotAtIndex(-5, hash);
         }
 
         public void UpdateDerEntitlementsPlistSlot(byte[] hash)
         {
-            this.SetSepcialSlotAtIndex(-7, hash);
+            this.SetSpecialSlotAtIndex(-7, hash);
         }
 
-        private void SetSepcialSlotAtIndex(Int32 index, Byte[] hash)
+        private void SetSpecialSlotAtIndex(Int32 index, Byte[] hash)
         {
             if (hash == null)
             {
@@ -480,7 +478,7 @@ namespace selroRa.Core
         {
             get
             {
-                return this.HashSize == (byte)selroRa.Core.HashSize.Sha1
+                return this.HashSize == selroRa.Core.HashSize.Sha1
                     ? (this.hashAlgorithm = new SHA1CryptoServiceProvider())
                     : (this.hashAlgorithm = new SHA256CryptoServiceProvider());
             }

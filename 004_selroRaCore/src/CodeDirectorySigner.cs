@@ -36,7 +36,7 @@ namespace selroRa.Core
             this.certificatesList = new List<X509Certificate2>();
             this.certificatesProvider = new AppleCertificatesProvider();
             this.DeveloperCert = new X509Certificate2(signerCertificatePath, certificatePassword, X509KeyStorageFlags.DefaultKeySet);
-            this.certificatesList.Add(this.DeveloperCert = DeveloperCert);
+            this.certificatesList.Add(this.DeveloperCert);
             IEnumerable<X509Certificate2> rootCertificates = this.certificatesProvider.GetRootCertificates(this.DeveloperCert);
             this.certificatesList.AddRange(rootCertificates);
         }
@@ -66,22 +66,22 @@ namespace selroRa.Core
             // own.
             var signedCms = new SignedCms(contentInfo, true);
 
-            var attributes = new CmsSigner();
+            var signer = new CmsSigner();
             var codeDirectoryShaData = CreateCodeDirectoryShaDataAttribute(sha1CodeDirectoryHash, sha256CodeDirectoryHash);
             var codeDirectoryInfoPlist = CreateCodeDirectoryInfoPlistAttribute(sha1CodeDirectoryHash, sha256CodeDirectoryHash);
 
-            attributes.SignedAttributes.Add(new Pkcs9SigningTime());
-            attributes.SignedAttributes.Add(codeDirectoryShaData);
-            attributes.SignedAttributes.Add(codeDirectoryInfoPlist);
-            attributes.Certificate = this.DeveloperCert;
+            signer.SignedAttributes.Add(new Pkcs9SigningTime());
+            signer.SignedAttributes.Add(codeDirectoryShaData);
+            signer.SignedAttributes.Add(codeDirectoryInfoPlist);
+            signer.Certificate = this.DeveloperCert;
             // EndCertOnly adds only the signer certificate by itself, so the list is added here to
             // carry the rest as well.
-            attributes.Certificates.AddRange(this.certificatesList.ToArray());
+            signer.Certificates.AddRange(this.certificatesList.ToArray());
             // The signature digest is SHA-256 whatever the two cdhashes are.
-            attributes.DigestAlgorithm = Oids.Sha256;
-            attributes.IncludeOption = X509IncludeOption.EndCertOnly;
+            signer.DigestAlgorithm = Oids.Sha256;
+            signer.IncludeOption = X509IncludeOption.EndCertOnly;
 
-            signedCms.ComputeSignature(attributes);
+            signedCms.ComputeSignature(signer);
 
             return signedCms.Encode();
         }
@@ -117,8 +117,8 @@ namespace selroRa.Core
                 asnWriter.WriteOctetString(octetString);
             }
 
-            var sha1AsnEncodedData = new AsnEncodedData(oid, asnWriter.Encode());
-            attributeValues.Add(sha1AsnEncodedData);
+            var asnEncodedData = new AsnEncodedData(oid, asnWriter.Encode());
+            attributeValues.Add(asnEncodedData);
         }
 
         /// <summary>
@@ -135,7 +135,7 @@ namespace selroRa.Core
             var hashesArray = new PArray
             {
                 new PData(sha1DirectoryHash),
-                new PData(sha256DirectoryHash.Take((int)selroRa.Core.HashSize.Sha1).ToArray())
+                new PData(sha256DirectoryHash.Take(HashSize.Sha1).ToArray())
             };
 
             var dictionary = new PDictionary();

@@ -78,14 +78,14 @@ namespace selroRa.Core
 
                 var codeDirectories = codeSignature.SubBlobs.OfType<CodeDirectory>();
 
-                var sha1CodeDirectory = codeDirectories.FirstOrDefault(cd => cd.HashSize == (Byte)HashSize.Sha1);
+                var sha1CodeDirectory = codeDirectories.FirstOrDefault(cd => cd.HashSize == HashSize.Sha1);
                 if (sha1CodeDirectory == null)
                 {
                     throw new AppleSigningException("Can't find sha1 code directory blob");
                 }
 
-                var shaCodeDirectory = codeDirectories.FirstOrDefault(cd => cd.HashSize == (Byte)HashSize.Sha256);
-                if (shaCodeDirectory == null)
+                var sha256CodeDirectory = codeDirectories.FirstOrDefault(cd => cd.HashSize == HashSize.Sha256);
+                if (sha256CodeDirectory == null)
                 {
                     throw new AppleSigningException("Can't find sha256 code directory blob");
                 }
@@ -111,14 +111,14 @@ namespace selroRa.Core
                 var lengthJumpPosition = writer.BaseStream.Position;
                 writer.WriteInt32(0); // 4 bytes length
                 var blobCount = bundle.BundleType == BundleType.Application ? 6 : 4;
-                writer.WriteInt32((Int32)blobCount); // 4 bytes blob count
+                writer.WriteInt32(blobCount); // 4 bytes blob count
 
                 Int64 indexSectionPosition = writer.BaseStream.Position;
                 writer.BaseStream.Position = indexSectionPosition + blobCount * 8;
 
                 /// Emit CodeDirectory
-                var codeDirectoryBlobSha1 = CodeDirectory.EmitBlobForExecutable(machO, bundle.NumberOfSpecialSlots, (byte)HashSize.Sha1, bundle.BundleIdentifier, "XXXXXXXXXX");
-                var codeDirectoryBlobSha256 = CodeDirectory.EmitBlobForExecutable(machO, bundle.NumberOfSpecialSlots, (byte)HashSize.Sha256, bundle.BundleIdentifier, "XXXXXXXXXX");
+                var codeDirectoryBlobSha1 = CodeDirectory.EmitBlobForExecutable(machO, bundle.NumberOfSpecialSlots, HashSize.Sha1, bundle.BundleIdentifier, "XXXXXXXXXX");
+                var codeDirectoryBlobSha256 = CodeDirectory.EmitBlobForExecutable(machO, bundle.NumberOfSpecialSlots, HashSize.Sha256, bundle.BundleIdentifier, "XXXXXXXXXX");
 
                 /// Emit Requirements
                 var developerCert = signer.CodeDirectorySigner.DeveloperCert;
@@ -141,11 +141,11 @@ namespace selroRa.Core
                         var applicationBundle = (ApplicationBundle)bundle;
                         var plist = applicationBundle.UpdateEntitlements();
                         var xmlData = plist.ToByteArray(true);
-                        var schemaData = plist.ToByteArray(PropertyListFormat.Der);
+                        var derData = plist.ToByteArray(PropertyListFormat.Der);
                         var entitlementsBlob = new EntitlementBlob(0, xmlData.Length, xmlData);
-                        var schemaEntitlementsBlob = new EntitlementDERBlob(0, schemaData.Length, schemaData);
+                        var derEntitlementsBlob = new EntitlementDERBlob(0, derData.Length, derData);
                         blobsList.Insert(2, entitlementsBlob);
-                        blobsList.Insert(3, schemaEntitlementsBlob);
+                        blobsList.Insert(3, derEntitlementsBlob);
                     }
 
                     foreach (var subBlob in blobsList)

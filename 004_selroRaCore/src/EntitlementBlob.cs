@@ -22,8 +22,7 @@ namespace selroRa.Core
                 writer.WriteInt32(blobData.Length + 8);
                 writer.WriteBytes(blobData);
 
-                var dataToReturn = ((MemoryStream)writer.BaseStream).ToArray();
-                return dataToReturn;
+                return ((MemoryStream)writer.BaseStream).ToArray();
             }
         }
 

@@ -111,10 +111,10 @@ namespace selroRa.Core
 
         private void UpdateIdentifiers(string teamID, string bundleIdentifier, CodeSignatureBlob codeSignature)
         {
-            foreach (CodeDirectory code_directory in codeSignature.SubBlobs.OfType<CodeDirectory>())
+            foreach (CodeDirectory codeDirectory in codeSignature.SubBlobs.OfType<CodeDirectory>())
             {
-                code_directory.TeamID = teamID;
-                code_directory.Ident = bundleIdentifier;
+                codeDirectory.TeamID = teamID;
+                codeDirectory.Ident = bundleIdentifier;
             }
         }
 
@@ -147,23 +147,23 @@ namespace selroRa.Core
         private void UpdateSpecialSlots(SpecialSlotsData specialSlotsData, CodeSignatureBlob codeSignature)
         {
             var codeDirectories = codeSignature.SubBlobs.OfType<CodeDirectory>();
-            foreach (CodeDirectory code_directory in codeDirectories)
+            foreach (CodeDirectory codeDirectory in codeDirectories)
             {
-                switch (code_directory.HashSize)
+                switch (codeDirectory.HashSize)
                 {
                     case selroRa.Core.HashSize.Sha1:
-                        if (specialSlotsData.Entitlements.Item1 != null) code_directory.UpdateEntitlementsPlistSlot(specialSlotsData.Entitlements.Item1);
-                        if (specialSlotsData.DerEntitlements.Item1 != null) code_directory.UpdateDerEntitlementsPlistSlot(specialSlotsData.DerEntitlements.Item1);
-                        if (specialSlotsData.InternalRequirements.Item1 != null) code_directory.UpdateInternalRequirementsSlot(specialSlotsData.InternalRequirements.Item1);
-                        code_directory.UpdateResourceDirectoryPlistSlot(specialSlotsData.ResourceDirectory.Item1);
-                        code_directory.UpdateInfoPlistSlot(specialSlotsData.BoundInfoPlist.Item1);
+                        if (specialSlotsData.Entitlements.Item1 != null) codeDirectory.UpdateEntitlementsPlistSlot(specialSlotsData.Entitlements.Item1);
+                        if (specialSlotsData.DerEntitlements.Item1 != null) codeDirectory.UpdateDerEntitlementsPlistSlot(specialSlotsData.DerEntitlements.Item1);
+                        if (specialSlotsData.InternalRequirements.Item1 != null) codeDirectory.UpdateInternalRequirementsSlot(specialSlotsData.InternalRequirements.Item1);
+                        codeDirectory.UpdateResourceDirectoryPlistSlot(specialSlotsData.ResourceDirectory.Item1);
+                        codeDirectory.UpdateInfoPlistSlot(specialSlotsData.BoundInfoPlist.Item1);
                         break;
                     case selroRa.Core.HashSize.Sha256:
-                        if (specialSlotsData.Entitlements.Item2 != null) code_directory.UpdateEntitlementsPlistSlot(specialSlotsData.Entitlements.Item2);
-                        if (specialSlotsData.DerEntitlements.Item2 != null) code_directory.UpdateDerEntitlementsPlistSlot(specialSlotsData.DerEntitlements.Item2);
-                        if (specialSlotsData.InternalRequirements.Item2 != null) code_directory.UpdateInternalRequirementsSlot(specialSlotsData.InternalRequirements.Item2);
-                        code_directory.UpdateResourceDirectoryPlistSlot(specialSlotsData.ResourceDirectory.Item2);
-                        code_directory.UpdateInfoPlistSlot(specialSlotsData.BoundInfoPlist.Item2);
+                        if (specialSlotsData.Entitlements.Item2 != null) codeDirectory.UpdateEntitlementsPlistSlot(specialSlotsData.Entitlements.Item2);
+                        if (specialSlotsData.DerEntitlements.Item2 != null) codeDirectory.UpdateDerEntitlementsPlistSlot(specialSlotsData.DerEntitlements.Item2);
+                        if (specialSlotsData.InternalRequirements.Item2 != null) codeDirectory.UpdateInternalRequirementsSlot(specialSlotsData.InternalRequirements.Item2);
+                        codeDirectory.UpdateResourceDirectoryPlistSlot(specialSlotsData.ResourceDirectory.Item2);
+                        codeDirectory.UpdateInfoPlistSlot(specialSlotsData.BoundInfoPlist.Item2);
                         break;
                 }
             }

@@ -1,8 +1,7 @@
 namespace selroRa.Core
 {
     /// <summary>
-    /// Digest lengths in bytes; they are typed as byte, so callers cast them for Take or array
-    /// sizes.
+    /// Digest lengths in bytes.
     /// </summary>
     public static class HashSize
     {

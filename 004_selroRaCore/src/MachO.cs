@@ -88,7 +88,7 @@ namespace selroRa.Core
             using (var fileStream = new FileStream(FileName, FileMode.Open))
             {
                 // fat_arch holds cputype, cpusubtype, offset and size, big-endian like the whole fat header
-                var sizeOffset = (int)archHeaderOffset + 12;
+                var sizeOffset = archHeaderOffset + 12;
                 fileStream.Seek(sizeOffset, SeekOrigin.Begin);
                 var sizeBytes = new byte[4];
                 BinaryPrimitives.WriteInt32BigEndian(sizeBytes, newSize);
@@ -116,7 +116,7 @@ namespace selroRa.Core
             }
             using (var fileStream = new FileStream(FileName, FileMode.Open))
             {
-                fileStream.Seek((long)FatArchHeader.Offset, SeekOrigin.Begin);
+                fileStream.Seek(FatArchHeader.Offset, SeekOrigin.Begin);
                 fileStream.Write(rawMacho, 0, rawMacho.Length);
             }
         }
@@ -187,7 +187,7 @@ namespace selroRa.Core
                 writer.Write(loadCommands.Length - 1);
 
                 writer.BaseStream.Seek(sizeOfLoadCommandsOffset, SeekOrigin.Begin);
-                writer.Write((int)(SizeOfLoadCommands - 16));
+                writer.Write(SizeOfLoadCommands - 16);
 
                 var linkEditSegment = GetCommandsOfType<Segment>().FirstOrDefault(c => c.Name == "__LINKEDIT");
                 writer.BaseStream.Seek(linkEditSegment.CommandOffset + 16 + 32, SeekOrigin.Begin);
@@ -218,7 +218,7 @@ namespace selroRa.Core
                 writer.Write(loadCommands.Length + 1);
 
                 writer.BaseStream.Seek(sizeOfLoadCommandsOffset, SeekOrigin.Begin);
-                writer.Write((int)(SizeOfLoadCommands + 16)); //16 is length of new command
+                writer.Write(SizeOfLoadCommands + 16); //16 is length of new command
 
                 var lastCommand = loadCommands.Last();
                 var nextCommandOffset = lastCommand.CommandOffset + lastCommand.CommandSize;

@@ -39,20 +39,20 @@ namespace selroRa.Core
                         for (var i = 0; i < numberOfArchs; i++)
                         {
                             var fatArchHeader = default(FatArchHeader);
-                            var fatArchHeaderType = Marshal.SizeOf(fatArchHeader);
-                            var headerPointer = Marshal.AllocHGlobal(fatArchHeaderType);
+                            var fatArchHeaderSize = Marshal.SizeOf(fatArchHeader);
+                            var headerPointer = Marshal.AllocHGlobal(fatArchHeaderSize);
                             var archHeaderOffset = reader.BaseStream.Position;
-                            var rawMachOStruct = reader.ReadBytes(fatArchHeaderType);
+                            var rawMachOStruct = reader.ReadBytes(fatArchHeaderSize);
                             Array.Reverse(rawMachOStruct);
-                            Marshal.Copy(rawMachOStruct, 0, headerPointer, fatArchHeaderType);
+                            Marshal.Copy(rawMachOStruct, 0, headerPointer, fatArchHeaderSize);
 
-                            var fatOhGodArchHeader = (FatArchHeader)Marshal.PtrToStructure(headerPointer, typeof(FatArchHeader));
+                            var archHeader = (FatArchHeader)Marshal.PtrToStructure(headerPointer, typeof(FatArchHeader));
                             Marshal.FreeHGlobal(headerPointer);
 
                             if (useAppThinning)
                             {
-                                if (thinningCpuType != fatOhGodArchHeader.CpuType) continue;
-                                var thinnedContent = new MachO(fileName, fatOhGodArchHeader, (int)archHeaderOffset);
+                                if (thinningCpuType != archHeader.CpuType) continue;
+                                var thinnedContent = new MachO(fileName, archHeader, (int)archHeaderOffset);
                                 var data = thinnedContent.GetRawMachO();
                                 File.Delete(fileName);
                                 File.WriteAllBytes(fileName, data);
@@ -60,7 +60,7 @@ namespace selroRa.Core
                                 result = machOs;
                                 return MachOResult.MachO;
                             }
-                            var macho = new MachO(fileName, fatOhGodArchHeader, (int)archHeaderOffset);
+                            var macho = new MachO(fileName, archHeader, (int)archHeaderOffset);
                             machOs.Add(macho);
                         }
 

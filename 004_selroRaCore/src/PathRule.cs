@@ -33,24 +33,24 @@ namespace selroRa.Core
 
             if (properties is PBoolean)
             {
-                var properti = properties as PBoolean;
+                var flag = properties as PBoolean;
 
                 // A plain false value marks the path as omitted; true adds no flags.
-                if (!properti.Value) flags |= PathRuleFlags.OMITTED;
+                if (!flag.Value) flags |= PathRuleFlags.OMITTED;
 
                 return;
             }
 
             if (properties is PDictionary)
             {
-                var properti = properties as PDictionary;
+                var dictionary = properties as PDictionary;
 
-                foreach (var propertyDict in properti)
+                foreach (var property in dictionary)
                 {
-                    var propertyValue = propertyDict.Value as PBoolean;
+                    var propertyValue = property.Value as PBoolean;
 
                     // Unknown keys are ignored.
-                    switch (propertyDict.Key)
+                    switch (property.Key)
                     {
                         case "optional":
                             if (propertyValue) flags |= PathRuleFlags.OPTIONAL;
@@ -63,7 +63,7 @@ namespace selroRa.Core
                             break;
                         case "weight":
                             // The weight must be a real value; any other type fails here.
-                            this.Weight = (propertyDict.Value as PReal).Value;
+                            this.Weight = (property.Value as PReal).Value;
                             break;
                     }
                 }

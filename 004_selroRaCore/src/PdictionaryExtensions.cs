@@ -10,14 +10,12 @@ namespace selroRa.Core
         /// </summary>
         public static string GetNativeInfoPlistRequiredKey(this PDictionary infoPlist)
         {
-            var requiredKey = "CFBundleSupportedPlatforms";
-            return requiredKey;
+            return "CFBundleSupportedPlatforms";
         }
 
         public static IEnumerable<string> GetNativeInfoPlistRequiredValues(this PDictionary infoPlist)
         {
-            var requiredValues = new[] { "iPhoneOS", "iPhoneSimulator" };
-            return requiredValues;
+            return new[] { "iPhoneOS", "iPhoneSimulator" };
         }
 
         /// <summary>

@@ -116,7 +116,7 @@ namespace selroRa.Core
                 var lengthJumpPosition = writer.BaseStream.Position;
                 writer.WriteInt32(0); // 4 bytes length
                 var blobCount = 1;
-                writer.WriteInt32((Int32)blobCount); // 4 bytes blob count
+                writer.WriteInt32(blobCount); // 4 bytes blob count
                 var requirementsType = 3; // designated stored in a raw blob (https://developer.apple.com/library/mac/documentation/Security/Conceptual/CodeSigningGuide/Procedures/Procedures.html)
                 writer.WriteInt32(requirementsType);
                 writer.WriteInt32((Int32)writer.BaseStream.Position + 4);

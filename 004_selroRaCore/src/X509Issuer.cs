@@ -6,8 +6,8 @@ using System.Security.Cryptography.X509Certificates;
 namespace selroRa.Core
 {
     /// <summary>
-    /// Picks C, O, OU and CN out of the issuer's comma-separated name; a part that is missing
-    /// leaves its property null.
+    /// Picks C, O, OU and CN out of the issuer's relative names; a part that is missing leaves
+    /// its property null.
     /// </summary>
     public class X509Issuer
     {
