@@ -7,7 +7,7 @@ set -euo pipefail
 repo=$(cd "$(dirname "$0")/.." && pwd)
 root=${LAUNCHER_ROOT:-$repo/run/LastWar}
 if [ ! -d "$root/app-1.0.0" ]; then
-  dotnet build "$repo/002_MyApp/MyApp.csproj" -o "$root/app-1.0.0" -v quiet -nologo -clp:ErrorsOnly\;NoSummary
+  dotnet build "$repo/MyApp/MyApp.csproj" -o "$root/app-1.0.0" -v quiet -nologo -clp:ErrorsOnly\;NoSummary
   cp "$repo/stubs/game/LastWar.exe" "$root/app-1.0.0/"
   dotnet run "$repo/stubs/pack-release.cs" -- "$root/app-1.0.0" "$root/packages" LastWar 1.0.0
 fi
