@@ -138,10 +138,10 @@ namespace selroRa.Core
                 }
                 return null;
             }
-            var entitlementBlobWrapper = (EntitlementBaseBlob)entitlementBlob;
+            var entitlementBaseBlob = (EntitlementBaseBlob)entitlementBlob;
             //Replace entitlements with the one from provisioning profile
-            entitlementBlobWrapper.Plist = resignData.Entitlements;
-            return entitlementBlobWrapper.GetFullData();
+            entitlementBaseBlob.Plist = resignData.Entitlements;
+            return entitlementBaseBlob.GetFullData();
         }
 
         private void UpdateSpecialSlots(SpecialSlotsData specialSlotsData, CodeSignatureBlob codeSignature)

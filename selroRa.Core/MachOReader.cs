@@ -42,9 +42,9 @@ namespace selroRa.Core
                             var fatArchHeaderSize = Marshal.SizeOf(fatArchHeader);
                             var headerPointer = Marshal.AllocHGlobal(fatArchHeaderSize);
                             var archHeaderOffset = reader.BaseStream.Position;
-                            var rawMachOStruct = reader.ReadBytes(fatArchHeaderSize);
-                            Array.Reverse(rawMachOStruct);
-                            Marshal.Copy(rawMachOStruct, 0, headerPointer, fatArchHeaderSize);
+                            var rawArchHeader = reader.ReadBytes(fatArchHeaderSize);
+                            Array.Reverse(rawArchHeader);
+                            Marshal.Copy(rawArchHeader, 0, headerPointer, fatArchHeaderSize);
 
                             var archHeader = (FatArchHeader)Marshal.PtrToStructure(headerPointer, typeof(FatArchHeader));
                             Marshal.FreeHGlobal(headerPointer);
